@@ -141,7 +141,7 @@ internal static class ClientUpdater
 
     private static UpdateManifest DownloadManifest()
     {
-        Uri uri = new Uri("https://dravolio.example/updates/manifest.json");
+        Uri uri = new Uri(Environment.GetEnvironmentVariable("UPDATE_MANIFEST_URL") ?? "https://dravolio.example/updates/manifest.json");
         if (!string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("The update manifest must use HTTPS.");
 
