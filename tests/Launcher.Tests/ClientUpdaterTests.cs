@@ -167,15 +167,17 @@ public sealed class ClientUpdaterTests : IClassFixture<UpdateServiceFixture>, ID
 
     private UpdateFile Publish(string folder, string path, byte[] content)
     {
-        string target = Path.Combine(published, folder, path);
-        Directory.CreateDirectory(Path.GetDirectoryName(target));
-        File.WriteAllBytes(target, content);
+        Write(Path.Combine(published, folder, path), content);
         return Listed(path, content);
     }
 
     private void Place(string path, byte[] content)
     {
-        string target = Path.Combine(client, path);
+        Write(Path.Combine(client, path), content);
+    }
+
+    private static void Write(string target, byte[] content)
+    {
         Directory.CreateDirectory(Path.GetDirectoryName(target));
         File.WriteAllBytes(target, content);
     }
