@@ -36,7 +36,7 @@ internal static class ClientUpdater
         ValidateManifest(manifest);
         // A missing Wow.exe is taken to mean there is no installed client, so the bootstrap files
         // are added to the file list.
-        bool bootstrapRequired = !File.Exists(System.IO.Path.Combine(clientDirectory, "Wow.exe"));
+        bool bootstrapRequired = !File.Exists(Path.Combine(clientDirectory, "Wow.exe"));
         List<ApplicableFile> applicable = GetApplicableFiles(manifest, bootstrapRequired);
 
         // The version marker is trusted only when the client already exists, so a stale marker
@@ -85,7 +85,7 @@ internal static class ClientUpdater
 
         EnsureDiskSpace(clientDirectory, totalBytes);
 
-        string stagingDirectory = System.IO.Path.Combine(clientDirectory, ".dravolio-update");
+        string stagingDirectory = Path.Combine(clientDirectory, ".dravolio-update");
         Directory.CreateDirectory(stagingDirectory);
         long completed = 0;
         int completedFiles = 0;
@@ -94,7 +94,7 @@ internal static class ClientUpdater
             UpdateFile file = pendingFile.File;
             string target = ResolveTarget(clientDirectory, file.path);
             // Content-addressed staging names let interrupted downloads resume safely.
-            string temporary = System.IO.Path.Combine(stagingDirectory, file.sha256.ToLowerInvariant() + ".partial");
+            string temporary = Path.Combine(stagingDirectory, file.sha256.ToLowerInvariant() + ".partial");
             try
             {
                 Uri source = BuildFileUri(pendingFile.BaseUrl, file.path);
@@ -235,7 +235,7 @@ internal static class ClientUpdater
 
     private static bool VersionMatches(string clientDirectory, string expected)
     {
-        string marker = System.IO.Path.Combine(clientDirectory, ".dravolio-version");
+        string marker = Path.Combine(clientDirectory, ".dravolio-version");
         if (!File.Exists(marker) || string.IsNullOrWhiteSpace(expected)) return false;
         return string.Equals(File.ReadAllText(marker).Trim(), expected.Trim(), StringComparison.OrdinalIgnoreCase);
     }
@@ -243,7 +243,7 @@ internal static class ClientUpdater
     private static void EnsureDiskSpace(string clientDirectory, long requiredBytes)
     {
         Directory.CreateDirectory(clientDirectory);
-        string root = System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(clientDirectory));
+        string root = Path.GetPathRoot(Path.GetFullPath(clientDirectory));
         var drive = new DriveInfo(root);
         // The required space is the pending download size plus a fixed 2 GB. For example, 3 GB
         // pending needs 5 GB free.
@@ -259,7 +259,7 @@ internal static class ClientUpdater
         // The separator is appended so a sibling folder such as "Client2" does not pass the prefix
         // check for "Client".
         string rooted = Path.GetFullPath(clientDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        string fullPath = Path.GetFullPath(System.IO.Path.Combine(rooted, normalized.Replace('/', Path.DirectorySeparatorChar)));
+        string fullPath = Path.GetFullPath(Path.Combine(rooted, normalized.Replace('/', Path.DirectorySeparatorChar)));
         // This check repeats the NormalizeRelativePath checks after full resolution: whatever path
         // the OS resolves to must still start with the client folder plus a separator.
         if (!fullPath.StartsWith(rooted, StringComparison.OrdinalIgnoreCase))
@@ -365,7 +365,7 @@ internal static class ClientUpdater
     /// </summary>
     private static void InstallAtomically(string temporary, string target)
     {
-        string directory = System.IO.Path.GetDirectoryName(target);
+        string directory = Path.GetDirectoryName(target);
         Directory.CreateDirectory(directory);
         string backup = target + ".dravolio-backup";
         // A backup left from an earlier run is deleted first, because File.Move throws when the
@@ -394,6 +394,6 @@ internal static class ClientUpdater
     private static void WriteVersion(string clientDirectory, string version)
     {
         if (!string.IsNullOrWhiteSpace(version))
-            File.WriteAllText(System.IO.Path.Combine(clientDirectory, ".dravolio-version"), version + Environment.NewLine, Encoding.UTF8);
+            File.WriteAllText(Path.Combine(clientDirectory, ".dravolio-version"), version + Environment.NewLine, Encoding.UTF8);
     }
 }
