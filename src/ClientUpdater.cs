@@ -95,43 +95,36 @@ internal static class ClientUpdater
             string target = ResolveTarget(clientDirectory, file.path);
             // Content-addressed staging names let interrupted downloads resume safely.
             string temporary = Path.Combine(stagingDirectory, file.sha256.ToLowerInvariant() + ".partial");
-            try
+            Uri source = BuildFileUri(pendingFile.BaseUrl, file.path);
+            DownloadFile(source, temporary, file.size, downloaded =>
             {
-                Uri source = BuildFileUri(pendingFile.BaseUrl, file.path);
-                DownloadFile(source, temporary, file.size, downloaded =>
-                {
-                    // Downloading covers 24 to 90 in proportion to bytes. For example, 150 of 300
-                    // MB gives 24 + 150*66/300 = 57. The Min guards against a server sending more
-                    // than the manifest size. When every size is 0, the file count is used
-                    // instead.
-                    int percent = totalBytes > 0
-                        ? 24 + (int)Math.Min(66, ((completed + downloaded) * 66) / totalBytes)
-                        : 24 + (completedFiles * 66 / pending.Count);
-                    progress(percent, "Downloading " + file.path + "…");
-                });
+                // Downloading covers 24 to 90 in proportion to bytes. For example, 150 of 300
+                // MB gives 24 + 150*66/300 = 57. The Min guards against a server sending more
+                // than the manifest size. When every size is 0, the file count is used
+                // instead.
+                int percent = totalBytes > 0
+                    ? 24 + (int)Math.Min(66, ((completed + downloaded) * 66) / totalBytes)
+                    : 24 + (completedFiles * 66 / pending.Count);
+                progress(percent, "Downloading " + file.path + "…");
+            });
 
-                var tempInfo = new FileInfo(temporary);
-                // A wrong size or hash deletes the staged file, so the next run starts that file
-                // from zero instead of resuming corrupt bytes.
-                if (tempInfo.Length != file.size)
-                {
-                    File.Delete(temporary);
-                    throw new InvalidDataException("Downloaded size does not match the update manifest: " + file.path);
-                }
-                if (!HashMatches(temporary, file.sha256))
-                {
-                    File.Delete(temporary);
-                    throw new InvalidDataException("SHA-256 verification failed for: " + file.path);
-                }
-
-                InstallAtomically(temporary, target);
-                completed += Math.Max(0, file.size);
-                completedFiles++;
-            }
-            catch
+            var tempInfo = new FileInfo(temporary);
+            // A wrong size or hash deletes the staged file, so the next run starts that file
+            // from zero instead of resuming corrupt bytes.
+            if (tempInfo.Length != file.size)
             {
-                throw;
+                File.Delete(temporary);
+                throw new InvalidDataException("Downloaded size does not match the update manifest: " + file.path);
             }
+            if (!HashMatches(temporary, file.sha256))
+            {
+                File.Delete(temporary);
+                throw new InvalidDataException("SHA-256 verification failed for: " + file.path);
+            }
+
+            InstallAtomically(temporary, target);
+            completed += Math.Max(0, file.size);
+            completedFiles++;
         }
 
         WriteVersion(clientDirectory, manifest.clientVersion);
