@@ -108,10 +108,9 @@ internal static class ClientUpdater
                 progress(percent, "Downloading " + file.path + "…");
             });
 
-            var tempInfo = new FileInfo(temporary);
             // A wrong size or hash deletes the staged file, so the next run starts that file
             // from zero instead of resuming corrupt bytes.
-            if (tempInfo.Length != file.size)
+            if (new FileInfo(temporary).Length != file.size)
             {
                 File.Delete(temporary);
                 throw new InvalidDataException("Downloaded size does not match the update manifest: " + file.path);
@@ -145,7 +144,7 @@ internal static class ClientUpdater
         request.ReadWriteTimeout = 30000;
         request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
 
-        using (var response = (HttpWebResponse)request.GetResponse())
+        using (var response = request.GetResponse())
         using (var stream = response.GetResponseStream())
         using (var reader = new StreamReader(stream, Encoding.UTF8))
         {
